@@ -51,7 +51,8 @@ namespace WardrobePortal
             Cost.SettingChanged += (_, __) => WardrobePiece.ApplyCost();
             Station.SettingChanged += (_, __) => WardrobePiece.ApplyCost();
 
-            _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, Guid);
+            _harmony = new Harmony(Guid);
+            _harmony.PatchAll(typeof(Plugin).Assembly);
             WardrobePiece.Register(ZNetScene.instance);
 
             Log.LogInfo(Name + " " + Version + " loaded");
@@ -67,7 +68,7 @@ namespace WardrobePortal
         /// </summary>
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
             WardrobePiece.Unload();
             Synced?.Dispose();
             Translations.Unload();
