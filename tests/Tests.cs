@@ -60,7 +60,7 @@ namespace WardrobePortal.Tests
             Process host = Process.Start(start);
             host.StandardInput.WriteLine("piece");
             piece = "";
-            while (!piece.Contains("door hinges")) piece += host.StandardOutput.ReadLine() + "\n";
+            for (string line; !piece.Contains("door hinges") && (line = host.StandardOutput.ReadLine()) != null;) piece += line + "\n";
             return host;
         }
     }
