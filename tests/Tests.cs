@@ -20,18 +20,24 @@ namespace WardrobePortal.Tests
     public sealed class Game : IDisposable
     {
         public readonly string Folder;
-        public readonly GameHost Host;
+        public GameHost Host { get; private set; }
         public readonly string Log;
 
         public Game(string cost = null, params string[] args)
         {
             Folder = NewFolder(cost);
+            Log = Printed(() => Host = new GameHost(args, Path.Combine(Folder, "config")));
+        }
+
+        // What the log printed while action ran.
+        public static string Printed(Action action)
+        {
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try { Host = new GameHost(args, Path.Combine(Folder, "config")); }
+            try { action(); }
             finally { Console.SetOut(console); }
-            Log = log.ToString();
+            return log.ToString();
         }
 
         public string ConfigFile => ConfigIn(Folder);
@@ -290,12 +296,8 @@ namespace WardrobePortal.Tests
             using var game = new Game();
             UnityEngine.Object.Destroy(Plugin.Instance);
             ZNetScene.instance.GetPrefab("piece_wardrobe").transform.Find("New").name = "Old";
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            new GameObject("loader").AddComponent<Plugin>();
-            Console.SetOut(console);
-            Assert.Contains("[Error  :WardrobePortal] Wardrobe Portal not added: the wardrobe's model has changed", log.ToString());
+            string log = Game.Printed(() => new GameObject("loader").AddComponent<Plugin>());
+            Assert.Contains("[Error  :WardrobePortal] Wardrobe Portal not added: the wardrobe's model has changed", log);
             Assert.Null(ZNetScene.instance.GetPrefab(WardrobePiece.Hash));
             UnityEngine.Object.Destroy(Plugin.Instance);
         }

@@ -203,8 +203,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent => m_parent;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
@@ -308,7 +306,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
     }
