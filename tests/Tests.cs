@@ -26,18 +26,7 @@ namespace WardrobePortal.Tests
         public Game(string cost = null, params string[] args)
         {
             Folder = NewFolder(cost);
-            Log = Printed(() => Host = new GameHost(args, Path.Combine(Folder, "config")));
-        }
-
-        // What the log printed while action ran.
-        public static string Printed(Action action)
-        {
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { action(); }
-            finally { Console.SetOut(console); }
-            return log.ToString();
+            Log = GameHost.Printed(() => Host = new GameHost(args, Path.Combine(Folder, "config")));
         }
 
         public string ConfigFile => ConfigIn(Folder);
@@ -296,7 +285,7 @@ namespace WardrobePortal.Tests
             using var game = new Game();
             UnityEngine.Object.Destroy(Plugin.Instance);
             ZNetScene.instance.GetPrefab("piece_wardrobe").transform.Find("New").name = "Old";
-            string log = Game.Printed(() => new GameObject("loader").AddComponent<Plugin>());
+            string log = GameHost.Printed(() => new GameObject("loader").AddComponent<Plugin>());
             Assert.Contains("[Error  :WardrobePortal] Wardrobe Portal not added: the wardrobe's model has changed", log);
             Assert.Null(ZNetScene.instance.GetPrefab(WardrobePiece.Hash));
             UnityEngine.Object.Destroy(Plugin.Instance);

@@ -57,24 +57,27 @@ namespace WardrobePortal.Host
         }
 
         // Runs one command; returns what it printed, the log included.
-        public string Run(string line)
+        public string Run(string line) => Printed(() =>
+        {
+            try
+            {
+                string answer = Execute(line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries), line);
+                if (answer != "") Console.WriteLine(answer);
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is InvalidOperationException)
+            {
+                Console.WriteLine("? " + e.Message);
+            }
+        });
+
+        // What was printed, the log included, while action ran.
+        public static string Printed(Action action)
         {
             TextWriter console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
-            try
-            {
-                string answer = Execute(line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries), line);
-                if (answer != "") output.WriteLine(answer);
-            }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is InvalidOperationException)
-            {
-                output.WriteLine("? " + e.Message);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            try { action(); }
+            finally { Console.SetOut(console); }
             return output.ToString();
         }
 
