@@ -2,10 +2,8 @@ namespace WardrobePortal
 {
     using System;
     using System.Collections.Generic;
-    using BepInEx.Logging;
     using UnityEngine;
     using UnityEngine.Rendering;
-    using Object = UnityEngine.Object;
 
     /// <summary>
     /// Builds the wardrobe's cabinet from the black-metal chest's model: a body made from the chest's mesh with its right door
@@ -70,14 +68,14 @@ namespace WardrobePortal
             }
 
             // when the body can't be cut, it keeps its own door and gets no second one
-            Mesh body_mesh = CutBody(body.sharedMesh);
+            Mesh bodyMesh = CutBody(body.sharedMesh);
             // This is a reference comparison: CutBody returns the source mesh itself whenever it
             // didn't cut.
-            bool splits = body_mesh != body.sharedMesh;
-            GameObject bench = new GameObject("cabinet");
-            bench.transform.SetParent(parent, false);
-            bench.AddComponent<MeshFilter>().sharedMesh = body_mesh;
-            MeshRenderer renderer = bench.AddComponent<MeshRenderer>();
+            bool splits = bodyMesh != body.sharedMesh;
+            GameObject cabinet = new GameObject("cabinet");
+            cabinet.transform.SetParent(parent, false);
+            cabinet.AddComponent<MeshFilter>().sharedMesh = bodyMesh;
+            MeshRenderer renderer = cabinet.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = body.GetComponent<MeshRenderer>().sharedMaterials;
 
             Material[] mats = door.GetComponent<MeshRenderer>().sharedMaterials;
@@ -94,7 +92,7 @@ namespace WardrobePortal
         private static void AddDoor(Transform parent, Mesh mesh, Material[] mats, float side)
         {
             // The name starts with DoorPrefix, so both hinges are found as fitting hinges.
-            Transform hinge = new GameObject("door_hinge_" + (side > 0 ? "left" : "right")).transform;
+            Transform hinge = new GameObject(DoorPrefix + "_" + (side > 0 ? "left" : "right")).transform;
             hinge.SetParent(parent, false);
             hinge.localPosition = new Vector3(side * HingeX, 0f, HingeZ);
             GameObject door = new GameObject("door");
@@ -103,7 +101,7 @@ namespace WardrobePortal
             door.transform.localScale = new Vector3(side, 1f, 1f);
             // The door's origin goes back to the parent's origin: (0.635, 0, 0.45) + (-0.635, 0,
             // -0.45) = (0, 0, 0), mirrored in x for side -1.
-            door.transform.localPosition = new Vector3(-side * HingeX, 0f, -0.45f);
+            door.transform.localPosition = new Vector3(-side * HingeX, 0f, -HingeZ);
             door.AddComponent<MeshFilter>().sharedMesh = mesh;
             door.AddComponent<MeshRenderer>().sharedMaterials = mats;
 
@@ -133,7 +131,7 @@ namespace WardrobePortal
             _tried = true;
             try
             {
-                _cut = Cut(src, (a, b, c) => Remove(a, b, c), out int kept, out int removed);
+                _cut = Cut(src, Remove, out int kept, out int removed);
                 Plugin.Log.LogInfo($"Wardrobe cabinet: kept {kept} triangles, cut {removed} (the right door and the shelves)");
                 return _cut;
             }
@@ -163,9 +161,9 @@ namespace WardrobePortal
                 // triangle lies beyond it.
                 float side = Mathf.Min(Mathf.Abs(a.x), Mathf.Min(Mathf.Abs(b.x), Mathf.Abs(c.x)));
                 float back = Mathf.Max(a.z, Mathf.Max(b.z, c.z));
-                bool flat_shelf = Mathf.Abs(normal.x) > 0.9f && side > InnerSide;
-                bool jamb = Mathf.Abs(normal.z) > 0.9f && back < InnerBack;
-                return !flat_shelf && !jamb;
+                bool sideWall = Mathf.Abs(normal.x) > 0.9f && side > InnerSide;
+                bool backWall = Mathf.Abs(normal.z) > 0.9f && back < InnerBack;
+                return !sideWall && !backWall;
             }
             return false;
         }
@@ -189,16 +187,16 @@ namespace WardrobePortal
             }
             // Indices and vertices are read back from the graphics buffers rather than from the
             // mesh's arrays.
-            GraphicsBuffer wire = src.GetIndexBuffer();
-            if (wire == null)
+            GraphicsBuffer indexBuffer = src.GetIndexBuffer();
+            if (indexBuffer == null)
             {
                 throw new Exception("its triangle list isn't on the graphics card");
             }
-            byte[] indices = Read(wire);
+            byte[] indices = Read(indexBuffer);
             var layout = src.GetVertexAttributes();
             int count = src.vertexCount;
-            int pos_stream = src.GetVertexAttributeStream(VertexAttribute.Position);
-            int pos_offset = src.GetVertexAttributeOffset(VertexAttribute.Position);
+            int positionStream = src.GetVertexAttributeStream(VertexAttribute.Position);
+            int positionOffset = src.GetVertexAttributeOffset(VertexAttribute.Position);
             if (src.GetVertexAttributeFormat(VertexAttribute.Position) != VertexAttributeFormat.Float32)
             {
                 throw new Exception("positions not 32-bit floats");
@@ -225,13 +223,13 @@ namespace WardrobePortal
                 }
                 // The new mesh has no index buffer yet, so index validation is skipped here.
                 result.SetVertexBufferData(raw, 0, 0, stride * count, i, MeshUpdateFlags.DontValidateIndices);
-                if (i == pos_stream)
+                if (i == positionStream)
                 {
                     for (int v = 0; v < count; v++)
                     {
                         // For example, with a stride of 32 and a position offset of 0, vertex 2's
                         // x, y and z are the floats at bytes 64, 68 and 72.
-                        int at = v * stride + pos_offset;
+                        int at = v * stride + positionOffset;
                         positions[v] = new Vector3(
                             BitConverter.ToSingle(raw, at),
                             BitConverter.ToSingle(raw, at + 4),
