@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -82,23 +83,23 @@ namespace WardrobePortal
         {
             if (itemPrefab == null || !CanDraw) return null;
             Transform visuals = itemPrefab.transform.Find("attach");
-            Sprite drawn = Draw(visuals != null ? visuals.gameObject : itemPrefab, true, visuals != null ? visuals.localRotation : Quaternion.identity, null,
+            return Draw(visuals != null ? visuals.gameObject : itemPrefab, true, visuals != null ? visuals.localRotation : Quaternion.identity, null,
                 (stage, bounds) =>
                 {
                     Camera camera = AddCamera(stage);
                     camera.orthographic = true;
 
                     Vector3 size = bounds.size;
-                    Quaternion backOn;
+                    Quaternion viewRotation;
                     // Looks along the smallest side of the bounds, with 15% slack. Flat items are
                     // seen from above, and others from whichever side shows the wider face.
-                    if (look.HasValue) backOn = look.Value;
-                    else if (size.y <= size.x * 1.15f && size.y <= size.z * 1.15f) backOn = Quaternion.LookRotation(Vector3.down, Vector3.forward);
-                    else if (size.x <= size.z) backOn = Quaternion.LookRotation(Vector3.right, Vector3.up);
-                    else backOn = Quaternion.LookRotation(Vector3.forward, Vector3.up);
+                    if (look.HasValue) viewRotation = look.Value;
+                    else if (size.y <= size.x * 1.15f && size.y <= size.z * 1.15f) viewRotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
+                    else if (size.x <= size.z) viewRotation = Quaternion.LookRotation(Vector3.right, Vector3.up);
+                    else viewRotation = Quaternion.LookRotation(Vector3.forward, Vector3.up);
                     // The 45° roll puts long items across the diagonal of the square.
-                    if (!look.HasValue) backOn *= Quaternion.Euler(0f, 0f, 45f);
-                    camera.transform.rotation = backOn;
+                    if (!look.HasValue) viewRotation *= Quaternion.Euler(0f, 0f, 45f);
+                    camera.transform.rotation = viewRotation;
 
                     // Turns the 8 corners of the world bounds into camera space, to find how much
                     // room the item takes from this angle.
@@ -107,7 +108,7 @@ namespace WardrobePortal
                     {
                         Vector3 corner = bounds.center
                             + Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
-                        Vector3 local = Quaternion.Inverse(backOn) * (corner - bounds.center);
+                        Vector3 local = Quaternion.Inverse(viewRotation) * (corner - bounds.center);
                         lo = Vector3.Min(lo, local);
                         hi = Vector3.Max(hi, local);
                     }
@@ -118,22 +119,21 @@ namespace WardrobePortal
                     float depth = hi.z - lo.z;
                     // The camera sits 1 unit in front of the nearest corner. The far side is then
                     // depth + 1 away, so depth + 2 leaves a unit to spare.
-                    camera.transform.position = bounds.center + backOn * new Vector3(middle.x, middle.y, lo.z - 1f);
+                    camera.transform.position = bounds.center + viewRotation * new Vector3(middle.x, middle.y, lo.z - 1f);
                     camera.nearClipPlane = 0.01f;
                     camera.farClipPlane = depth + 2f;
 
-                    Vector3 lightForward = backOn * new Vector3(0.4f, -0.5f, 1f);
-                    AddLight(stage, Quaternion.LookRotation(lightForward, backOn * Vector3.up), 1.3f);
+                    Vector3 lightForward = viewRotation * new Vector3(0.4f, -0.5f, 1f);
+                    AddLight(stage, Quaternion.LookRotation(lightForward, viewRotation * Vector3.up), 1.3f);
                     return camera;
                 }, 0.02f);
-            return drawn;
         }
 
         private static Sprite Draw(GameObject source, bool bare, Quaternion turn, Action<GameObject> pose, Func<GameObject, Bounds, Camera> frame, float minCover)
         {
             int layer = Layer;
-            bool hid = ZNetView.m_forceDisableInit;
-            bool tid = TerrainOp.m_forceDisableTerrainOps;
+            bool initDisabled = ZNetView.m_forceDisableInit;
+            bool terrainOpsDisabled = TerrainOp.m_forceDisableTerrainOps;
             RenderTexture oldRt = RenderTexture.active;
             RenderTexture target = null;
             Camera camera = null;
@@ -214,8 +214,8 @@ namespace WardrobePortal
             }
             finally
             {
-                ZNetView.m_forceDisableInit = hid;
-                TerrainOp.m_forceDisableTerrainOps = tid;
+                ZNetView.m_forceDisableInit = initDisabled;
+                TerrainOp.m_forceDisableTerrainOps = terrainOpsDisabled;
                 RenderTexture.active = oldRt;
                 if (camera != null) camera.targetTexture = null;
                 if (target != null) RenderTexture.ReleaseTemporary(target);
@@ -268,7 +268,7 @@ namespace WardrobePortal
         {
             foreach (Transform t in copy.GetComponentsInChildren<Transform>(true))
             {
-                System.Collections.Generic.List<MonoBehaviour> scripts = new System.Collections.Generic.List<MonoBehaviour>(t.GetComponents<MonoBehaviour>());
+                List<MonoBehaviour> scripts = new List<MonoBehaviour>(t.GetComponents<MonoBehaviour>());
                 for (int pass = 0; pass < 4 && scripts.Count > 0; pass++)
                     for (int i = scripts.Count - 1; i >= 0; i--)
                     {
@@ -294,7 +294,7 @@ namespace WardrobePortal
             }
         }
 
-        private static bool Needed(MonoBehaviour script, System.Collections.Generic.List<MonoBehaviour> others)
+        private static bool Needed(MonoBehaviour script, List<MonoBehaviour> others)
         {
             Type type = script.GetType();
             foreach (MonoBehaviour other in others)
