@@ -26,7 +26,7 @@ namespace WardrobePortal
         internal static ZDOID Pending = ZDOID.None;
         internal static float PendingSince;
 
-        private class Door { public Transform T; public Quaternion Shut; public float Sign; }
+        private class Door { public Transform Hinge; public Quaternion Shut; public float Sign; }
 
         private readonly List<Door> _doors = new List<Door>();
         private ZNetView _nview;
@@ -53,8 +53,8 @@ namespace WardrobePortal
             Transform model = transform.Find("wardrobe");
             if (model != null)
                 foreach (Transform child in model)
-                    if (child.name.StartsWith("door_hinge", StringComparison.Ordinal))
-                        _doors.Add(new Door { T = child, Shut = child.localRotation, Sign = child.localPosition.x < 0f ? -1f : 1f });
+                    if (child.name.StartsWith(Cabinet.DoorPrefix, StringComparison.Ordinal))
+                        _doors.Add(new Door { Hinge = child, Shut = child.localRotation, Sign = child.localPosition.x < 0f ? -1f : 1f });
 
             if (_doors.Count == 0) Plugin.Log.LogWarning("Wardrobe Portal: no doors found on the model (they don't swing)");
         }
@@ -146,7 +146,7 @@ namespace WardrobePortal
             // Example: at 180°/s and 60 fps the doors move 3° a frame, so 110° takes about 0.6 s.
             _angle = Mathf.MoveTowards(_angle, target, Plugin.DoorSpeed.Value * Time.deltaTime);
             foreach (Door d in _doors)
-                d.T.localRotation = d.Shut * Quaternion.Euler(0f, d.Sign * _angle, 0f);
+                d.Hinge.localRotation = d.Shut * Quaternion.Euler(0f, d.Sign * _angle, 0f);
         }
 
         public string HoverText()
