@@ -40,8 +40,8 @@ namespace WardrobePortal
                 // There are two or three parts. The third is the per-level upgrade amount for
                 // recipes ("Wood:10:2") and true or false for whether a piece gives the item back
                 // ("Wood:10:false").
-                string[] pair = one.Split(':').Select(p => p.Trim()).ToArray();
-                if (pair.Length < 2 || pair.Length > 3 || !Whole(pair[1], out int value) || value < 1)
+                string[] fields = one.Split(':').Select(p => p.Trim()).ToArray();
+                if (fields.Length < 2 || fields.Length > 3 || !Whole(fields[1], out int value) || value < 1)
                 {
                     problems.Add($"\"{one}\" isn't Name:amount");
                     continue;
@@ -50,21 +50,21 @@ namespace WardrobePortal
                 // back.
                 int upgrade = 0;
                 bool recover = true;
-                if (pair.Length == 3 && !(forRecipe ? Whole(pair[2], out upgrade) && upgrade >= 0 : bool.TryParse(pair[2], out recover)))
+                if (fields.Length == 3 && !(forRecipe ? Whole(fields[2], out upgrade) && upgrade >= 0 : bool.TryParse(fields[2], out recover)))
                 {
                     problems.Add(forRecipe ? $"\"{one}\": the upgrade amount isn't a number" : $"\"{one}\": the last part isn't true or false");
                     continue;
                 }
                 // A bad entry doesn't stop the loop, so every problem in the text is reported at
                 // once.
-                ItemDrop item = FindItem(pair[0]);
+                ItemDrop item = FindItem(fields[0]);
                 if (item == null)
                 {
-                    problems.Add($"no item called \"{pair[0]}\"");
+                    problems.Add($"no item called \"{fields[0]}\"");
                 }
                 else if (parts.Any(r => r.m_resItem == item))
                 {
-                    problems.Add($"{pair[0]} is listed twice");
+                    problems.Add($"{fields[0]} is listed twice");
                 }
                 else
                 {
